@@ -1,0 +1,155 @@
+using System;
+using System.Linq;
+using System.Threading;
+
+namespace ARWWatcherService
+{
+    public class AntiRansomwareMonitor : IDisposable
+    {
+        private static bool _windowsIsShutingdown;
+        private static bool _lostAntiRansomwareConnection;
+        private Action<string> _logaction;
+
+        public void Start(string pId, string antiRansomwareExecutablePath,
+            string antiRansomwareProcessName, 
+            CancellationToken token,
+            Action<string> logAction)
+        {
+            _logaction = logAction;
+            _windowsIsShutingdown = false;
+            AttachWindowsEvents();
+            try
+            {
+                while (!token.IsCancellationRequested)
+                {
+                    var proname = System.Diagnostics.Process.GetProcessesByName(antiRansomwareProcessName);
+                    if (!new WUApiLib.SystemInformation().RebootRequired && !_windowsIsShutingdown
+                        && (proname.Length == 0 || proname.All(ar => ar.Id != int.Parse(pId))))
+                    {
+                        logAction("proname.Length == 0:" + (proname.Length == 0));
+                        if (proname.Length != 0)
+                        {
+                            logAction("proname[0].Id != int.Parse(pId):" + proname[0].Id);
+                        }
+                        logAction("Not-Ok");
+                        SwitchToSafeModeIfWindowsIsNotShuttingDown(antiRansomwareExecutablePath, logAction, token);
+                    }
+                    else
+                    {
+                        if (_lostAntiRansomwareConnection)
+                        {
+                            logAction("reset WindowsRuntimeModeProxy");
+                            AntiRansomware.Shared.WindowsRuntimeModelHelper.WindowsRuntimeModeProxy
+                                .ReverseAllChangesToDefault(logAction, false);
+                            _lostAntiRansomwareConnection = false;
+                        }
+
+                    }
+                    Thread.Sleep(2000);
+                }
+
+                logAction("Stop watching");
+            }
+            catch (Exception ex)
+            {
+                logAction(ex.Message);
+            }
+            DetachWindowsEvents();
+        }
+
+        private void SwitchToSafeModeIfWindowsIsNotShuttingDown(string antiRansomwareExecutablePath,
+            Action<string> logAction,
+            CancellationToken token)
+        {
+            logAction("waitforWindowsShutDownTime");
+            var counter = 10000;
+            while (counter > 0)
+            {
+                if (_windowsIsShutingdown || token.IsCancellationRequested)
+                {
+                    break;
+                }
+                counter -= 100;
+                Thread.Sleep(100);
+            }
+
+            if (_windowsIsShutingdown || token.IsCancellationRequested)
+            {
+                logAction("False alarm windows is shutting down.");
+                return;
+            }
+
+            _lostAntiRansomwareConnection = true;
+            logAction("_windowsIsShutingdown = false");
+            AntiRansomware.Shared.WindowsRuntimeModelHelper.WindowsRuntimeModeProxy
+                .ShutdownToSafemode(antiRansomwareExecutablePath,(t) =>
+                    {
+                        logAction(t);
+                    });
+
+        }
+
+        #region Windows events
+
+        private Microsoft.Win32.SessionEndingEventHandler _sessionEndingEventHandler;
+        private Microsoft.Win32.SessionSwitchEventHandler _sessionSwitchEventHandler;
+        private Microsoft.Win32.SessionEndedEventHandler _sessionEndedEventHandler;
+        private EventHandler _eventHandler;
+        private void AttachWindowsEvents()
+        {
+            _sessionEndingEventHandler = SystemEventsOnSessionEnding;
+            _sessionSwitchEventHandler = SystemEventsOnSessionSwitch;
+            _sessionEndedEventHandler = SystemEventsOnSessionEnded;
+            _eventHandler = SystemEvents_EventsThreadShutdown;
+
+            Microsoft.Win32.SystemEvents.SessionEnding += _sessionEndingEventHandler;
+            Microsoft.Win32.SystemEvents.SessionSwitch += _sessionSwitchEventHandler;
+            Microsoft.Win32.SystemEvents.SessionEnded += _sessionEndedEventHandler;
+            Microsoft.Win32.SystemEvents.EventsThreadShutdown += _eventHandler;
+        }
+
+        private void SystemEvents_EventsThreadShutdown(object sender, EventArgs e)
+        {
+            _logaction("WindowsShutsDown - SystemEvents_EventsThreadShutdown");
+            WindowsShutsDown();
+        }
+
+        private void DetachWindowsEvents()
+        {
+            Microsoft.Win32.SystemEvents.SessionEnding -= _sessionEndingEventHandler;
+            Microsoft.Win32.SystemEvents.SessionSwitch -= _sessionSwitchEventHandler;
+            Microsoft.Win32.SystemEvents.SessionEnded -= _sessionEndedEventHandler;
+            Microsoft.Win32.SystemEvents.EventsThreadShutdown -= _eventHandler;
+        }
+
+        private void SystemEventsOnSessionEnded(object sender, Microsoft.Win32.SessionEndedEventArgs e)
+        {
+            _logaction("WindowsShutsDown - SystemEventsOnSessionEnded");
+            WindowsShutsDown();
+        }
+
+        private void SystemEventsOnSessionSwitch(object sender, Microsoft.Win32.SessionSwitchEventArgs e)
+        {
+            _logaction("WindowsShutsDown - SystemEventsOnSessionSwitch");
+            WindowsShutsDown();
+        }
+
+        private void SystemEventsOnSessionEnding(object sender, Microsoft.Win32.SessionEndingEventArgs e)
+        {
+            _logaction("WindowsShutsDown - SystemEventsOnSessionEnding");
+            WindowsShutsDown();
+        }
+
+        public void Dispose()
+        {
+            DetachWindowsEvents();
+        }
+        #endregion
+        private void WindowsShutsDown()
+        {
+            _logaction("WindowsShutsDown");
+            _windowsIsShutingdown = true;
+        }
+
+    }
+}
