@@ -91,6 +91,11 @@ namespace ARWWatcherService
                 while (true)
                 {
                     var readLine = reader.ReadLine();
+                    if (readLine == null)
+                    {
+                        namedPipeServer.Disconnect();
+                        namedPipeServer.WaitForConnection();
+                    }
                     if (readLine == _pid + _stopCode)
                     {
                         Exit();
