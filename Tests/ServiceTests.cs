@@ -38,6 +38,11 @@ namespace ARWWatcherService.Tests
             {
                 Kill(_service);
             }
+            File.Delete(_eventLogDirectory + ".lock");
+            if (Directory.Exists(_eventLogDirectory))
+            {
+                Directory.Delete(_eventLogDirectory, true);
+            }
         }
 
         [Fact]
