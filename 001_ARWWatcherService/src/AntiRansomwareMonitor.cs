@@ -130,8 +130,11 @@ namespace ARWWatcherService
 
         private void SystemEventsOnSessionSwitch(object sender, Microsoft.Win32.SessionSwitchEventArgs e)
         {
-            _logaction("WindowsShutsDown - SystemEventsOnSessionSwitch");
-            WindowsShutsDown();
+            if (e.Reason == Microsoft.Win32.SessionSwitchReason.SessionLogoff)
+            {
+                _logaction("WindowsShutsDown - SystemEventsOnSessionSwitch");
+                WindowsShutsDown();
+            }
         }
 
         private void SystemEventsOnSessionEnding(object sender, Microsoft.Win32.SessionEndingEventArgs e)
