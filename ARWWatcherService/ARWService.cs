@@ -54,8 +54,8 @@ namespace ARWWatcherService
         private bool CheckIfDataValid(string antiRansomwareProcessName, string pId)
         {
             WriteEventlogMessage($"AntiRansomware - ProcessName: {antiRansomwareProcessName} pId: {pId}");
-            var proname = Process.GetProcessesByName(antiRansomwareProcessName);
-            if (proname.Length == 0 || proname.All(ar => ar.Id != int.Parse(pId)))
+            var processes = Process.GetProcessesByName(antiRansomwareProcessName);
+            if (processes.Length == 0 || processes.All(ar => ar.Id != int.Parse(pId)))
             {
                 return false;
             }

@@ -22,14 +22,14 @@ namespace ARWWatcherService
             {
                 while (!token.IsCancellationRequested)
                 {
-                    var proname = System.Diagnostics.Process.GetProcessesByName(antiRansomwareProcessName);
+                    var processes = System.Diagnostics.Process.GetProcessesByName(antiRansomwareProcessName);
                     if (!new WUApiLib.SystemInformation().RebootRequired && !_windowsIsShutingdown
-                        && (proname.Length == 0 || proname.All(ar => ar.Id != int.Parse(pId))))
+                        && (processes.Length == 0 || processes.All(ar => ar.Id != int.Parse(pId))))
                     {
-                        logAction("proname.Length == 0:" + (proname.Length == 0));
-                        if (proname.Length != 0)
+                        logAction("proname.Length == 0:" + (processes.Length == 0));
+                        if (processes.Length != 0)
                         {
-                            logAction("proname[0].Id != int.Parse(pId):" + proname[0].Id);
+                            logAction("proname[0].Id != int.Parse(pId):" + processes[0].Id);
                         }
                         logAction("Not-Ok");
                         SwitchToSafeModeIfWindowsIsNotShuttingDown(antiRansomwareExecutablePath, logAction, token);
