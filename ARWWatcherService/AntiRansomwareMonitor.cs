@@ -8,14 +8,14 @@ namespace ARWWatcherService
     {
         private static bool _windowsIsShutingdown;
         private static bool _lostAntiRansomwareConnection;
-        private Action<string> _logaction;
+        private Action<string> _logAction;
 
         public void Start(string pId, string antiRansomwareExecutablePath,
             string antiRansomwareProcessName, 
             CancellationToken token,
             Action<string> logAction)
         {
-            _logaction = logAction;
+            _logAction = logAction;
             _windowsIsShutingdown = false;
             AttachWindowsEvents();
             try
@@ -110,7 +110,7 @@ namespace ARWWatcherService
 
         private void SystemEvents_EventsThreadShutdown(object sender, EventArgs e)
         {
-            _logaction("WindowsShutsDown - SystemEvents_EventsThreadShutdown");
+            _logAction("WindowsShutsDown - SystemEvents_EventsThreadShutdown");
             WindowsShutsDown();
         }
 
@@ -124,7 +124,7 @@ namespace ARWWatcherService
 
         private void SystemEventsOnSessionEnded(object sender, Microsoft.Win32.SessionEndedEventArgs e)
         {
-            _logaction("WindowsShutsDown - SystemEventsOnSessionEnded");
+            _logAction("WindowsShutsDown - SystemEventsOnSessionEnded");
             WindowsShutsDown();
         }
 
@@ -132,14 +132,14 @@ namespace ARWWatcherService
         {
             if (e.Reason == Microsoft.Win32.SessionSwitchReason.SessionLogoff)
             {
-                _logaction("WindowsShutsDown - SystemEventsOnSessionSwitch");
+                _logAction("WindowsShutsDown - SystemEventsOnSessionSwitch");
                 WindowsShutsDown();
             }
         }
 
         private void SystemEventsOnSessionEnding(object sender, Microsoft.Win32.SessionEndingEventArgs e)
         {
-            _logaction("WindowsShutsDown - SystemEventsOnSessionEnding");
+            _logAction("WindowsShutsDown - SystemEventsOnSessionEnding");
             WindowsShutsDown();
         }
 
@@ -150,7 +150,7 @@ namespace ARWWatcherService
         #endregion
         private void WindowsShutsDown()
         {
-            _logaction("WindowsShutsDown");
+            _logAction("WindowsShutsDown");
             _windowsIsShutingdown = true;
         }
 
