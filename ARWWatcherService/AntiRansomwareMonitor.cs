@@ -6,7 +6,7 @@ namespace ARWWatcherService
 {
     public class AntiRansomwareMonitor : IDisposable
     {
-        private static bool _windowsIsShutingdown;
+        private static bool _windowsIsShuttingDown;
         private static bool _lostAntiRansomwareConnection;
         private Action<string> _logAction;
 
@@ -16,14 +16,14 @@ namespace ARWWatcherService
             Action<string> logAction)
         {
             _logAction = logAction;
-            _windowsIsShutingdown = false;
+            _windowsIsShuttingDown = false;
             AttachWindowsEvents();
             try
             {
                 while (!token.IsCancellationRequested)
                 {
                     var processes = System.Diagnostics.Process.GetProcessesByName(antiRansomwareProcessName);
-                    if (!new WUApiLib.SystemInformation().RebootRequired && !_windowsIsShutingdown
+                    if (!new WUApiLib.SystemInformation().RebootRequired && !_windowsIsShuttingDown
                         && (processes.Length == 0 || processes.All(ar => ar.Id != int.Parse(pId))))
                     {
                         logAction("proname.Length == 0:" + (processes.Length == 0));
@@ -65,7 +65,7 @@ namespace ARWWatcherService
             var counter = 10000;
             while (counter > 0)
             {
-                if (_windowsIsShutingdown || token.IsCancellationRequested)
+                if (_windowsIsShuttingDown || token.IsCancellationRequested)
                 {
                     break;
                 }
@@ -73,7 +73,7 @@ namespace ARWWatcherService
                 Thread.Sleep(100);
             }
 
-            if (_windowsIsShutingdown || token.IsCancellationRequested)
+            if (_windowsIsShuttingDown || token.IsCancellationRequested)
             {
                 logAction("False alarm windows is shutting down.");
                 return;
@@ -151,7 +151,7 @@ namespace ARWWatcherService
         private void WindowsShutsDown()
         {
             _logAction("WindowsShutsDown");
-            _windowsIsShutingdown = true;
+            _windowsIsShuttingDown = true;
         }
 
     }
