@@ -81,7 +81,7 @@ namespace ARWWatcherService
         }
 
         public static void StartService(string pid,
-            string _stopCode, 
+            string stopCode, 
             string antiRansomwareExecutablePath,
         string antiRansomwareProcessName)
         {
@@ -91,7 +91,7 @@ namespace ARWWatcherService
             {
                 if (controller.Status != ServiceControllerStatus.Running)
                 {
-                    controller.Start(new string[] {pid,_stopCode, antiRansomwareExecutablePath,
+                    controller.Start(new string[] {pid,stopCode, antiRansomwareExecutablePath,
                         antiRansomwareProcessName});
                     controller.WaitForStatus(ServiceControllerStatus.Running,
                         TimeSpan.FromSeconds(10));
@@ -99,7 +99,7 @@ namespace ARWWatcherService
             }
         }
 
-        public static void StopService(string pid, string _stopCode)
+        public static void StopService(string pid, string stopCode)
         {
             if (!IsInstalled()) return;
 
@@ -107,7 +107,7 @@ namespace ARWWatcherService
             {
                 if (controller.Status != ServiceControllerStatus.Stopped)
                 {
-                    PipeHelper.SendStopSignal(_stopCode,pid);
+                    PipeHelper.SendStopSignal(stopCode,pid);
                 }
             }
         }
