@@ -82,10 +82,7 @@ namespace ARWWatcherService
             _lostAntiRansomwareConnection = true;
             logAction("_windowsIsShutingdown = false");
             AntiRansomware.Shared.WindowsRuntimeModelHelper.WindowsRuntimeModeProxy
-                .ShutdownToSafemode(antiRansomwareExecutablePath,(t) =>
-                    {
-                        logAction(t);
-                    });
+                .ShutdownToSafemode(antiRansomwareExecutablePath, logAction);
 
         }
 

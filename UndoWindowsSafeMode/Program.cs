@@ -9,14 +9,9 @@ namespace UndoWindowsSafeMode
         {
             WriteEventlogMessage("UndoWindowsSafeMode:Start switch to windows-normal-mode");
 
-            Action<String> eventlogDelegate = (message) =>
-            {
-                WriteEventlogMessage(message);
-            };
-
-            // The lambda adapts WriteEventlogMessage to Action<String> so the proxy can log each
-            // revert step; the start and end entries bracket those messages.
-            WindowsRuntimeModeProxy.ReverseAllChangesToDefault(eventlogDelegate, true);
+            // The proxy logs each revert step through WriteEventlogMessage; the start and end
+            // entries bracket those messages.
+            WindowsRuntimeModeProxy.ReverseAllChangesToDefault(WriteEventlogMessage, true);
 
             WriteEventlogMessage("UndoWindowsSafeMode:End switch to windows-normal-mode");
         }
